@@ -104,7 +104,7 @@ namespace BetterChests
         {
             // Null only if Awake never got as far as creating the Harmony instance; UnpatchSelf
             // removes only the patches made under this instance's ID.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using BetterChests.Core;
 using BetterChests.Deposit;
 using BetterChests.Search;
 using BetterChests.UI;
+using BetterChests.Upgrades;
 using UnityEngine;
 
 namespace BetterChests.Duplicates
@@ -47,6 +48,7 @@ namespace BetterChests.Duplicates
         private static readonly HashSet<GameObject> Glowing = new HashSet<GameObject>();
         private static readonly HashSet<GameObject> GlowTargets = new HashSet<GameObject>();
         private static readonly List<Container> Holders = new List<Container>();
+        private static readonly HashSet<Container> ToVisit = new HashSet<Container>();
 
         public static void BindConfig(ConfigFile config)
         {
@@ -172,8 +174,8 @@ namespace BetterChests.Duplicates
         {
             string text = item.GetTooltip(-1);
             InventoryGui gui = InventoryGui.instance;
-            // With the feature off, the plain game tooltip is still drawn.
-            if (_enabled.Value && gui != null)
+            // With both features off, the plain game tooltip is still drawn.
+            if (gui != null)
             {
                 Refresh(gui);
                 List<Container> chests = ChestsFor(gui, grid);
@@ -185,11 +187,12 @@ namespace BetterChests.Duplicates
                     _hoverItem = item;
                     _hoverFrame = Time.frameCount;
                     int amount = FindHolders(chests, item.m_shared.m_name, Holders);
-                    if (Holders.Count > 0)
+                    if (_enabled.Value && Holders.Count > 0)
                     {
                         bool inChest = grid == gui.m_containerGrid;
                         text += "\n<color=" + TooltipColour + ">" + HoldersText(inChest, Holders.Count, amount) + "</color>";
                     }
+                    text += UpgradeMaterials.TooltipText(item, chests);
                 }
             }
             tooltip.Set(item.m_shared.m_name, text, grid.m_tooltipAnchor);
@@ -220,6 +223,15 @@ namespace BetterChests.Duplicates
             {
                 FindHolders(chests, _hoverItem.m_shared.m_name, Holders);
                 foreach (Container chest in Holders)
+                {
+                    GlowTargets.Add(chest.m_nview.gameObject);
+                }
+            }
+            if (chests != null)
+            {
+                ToVisit.Clear();
+                UpgradeMaterials.ChestsToVisit(_hoverItem, chests, ToVisit);
+                foreach (Container chest in ToVisit)
                 {
                     GlowTargets.Add(chest.m_nview.gameObject);
                 }

@@ -214,12 +214,12 @@ namespace BetterChests.Keys
                 Hint(BetterChestsPlugin._sortKey, "$betterchests_sort") + "  " + Hint(BetterChestsPlugin._sortGroupKey, BetterChestsPlugin._sortKey, "$betterchests_sort_group");
         }
 
-        private static string Hint(Keybind key, string label)
+        internal static string Hint(Keybind key, string label)
         {
             return "[<color=yellow><b>" + key.Label + "</b></color>] " + label;
         }
 
-        private static string Hint(Keybind modifier, Keybind key, string label)
+        internal static string Hint(Keybind modifier, Keybind key, string label)
         {
             // the modifier's name comes from KeyHintUI and is joined to the key's label with a
             // plus

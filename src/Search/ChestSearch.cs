@@ -203,6 +203,23 @@ namespace BetterChests.Search
             Sources.Clear();
         }
 
+        /// <summary>
+        /// Every frame: the box shows only while the Search feature is on, and is emptied while it
+        /// is off.
+        /// </summary>
+        internal static void HideIfOff()
+        {
+            if (_field == null)
+                return;
+
+            var on = SafePatcher.IsOn("Search");
+
+            if (!on)
+                Clear();
+
+            _field.gameObject.SetActive(on);
+        }
+
         static Inventory _view;
         static float _nextRefresh;
 

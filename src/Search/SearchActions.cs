@@ -312,7 +312,7 @@ namespace BetterChests.Search
 
 
         //Requests every chest, then acts on those granted once all have answered.
-        static void WithChests(List<Container> chests, System.Action<List<Container>> act)
+        internal static void WithChests(List<Container> chests, System.Action<List<Container>> act)
         {
             var owned = new List<Container>();
             var waiting = chests.Count;

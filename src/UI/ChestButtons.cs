@@ -21,7 +21,7 @@ namespace BetterChests.UI
     {
         /** Clones a vanilla chest button: strips the gamepad prompts off it, renames and relabels it and points
          * it at an action of its own. */
-        private static Button CreateButton(
+        internal static Button CreateButton(
             Button template, string name, string text, UnityEngine.Events.UnityAction onClick)
         {
             // A null return is logged here and filtered out by CreateButtons, so the row simply
