@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
+using BepInEx;
 using BepInEx.Configuration;
 using BetterChests;
 using TMPro;
@@ -24,6 +26,8 @@ namespace Example
         public static void Start()
         {
             // The loader puts each plugin on its manager object, which runs its Awake.
+            BepInPlugin info = typeof(BetterChestsPlugin).GetCustomAttribute<BepInPlugin>();
+            System.Console.WriteLine("[Info   :   BepInEx] Loading [" + info.Name + " " + info.Version + "]");
             _plugin = new GameObject("BepInEx_Manager").AddComponent<BetterChestsPlugin>();
             GameWorld.Load();
             EngineLoop.RunFrame();
@@ -132,7 +136,8 @@ namespace Example
                     Grid(w[1]).m_hovered = Element(Grid(w[1]), w);
                     Frames(1);
                     UITooltip tooltip = Grid(w[1]).m_hovered.m_tooltip;
-                    System.Console.WriteLine("[Tooltip] " + Localization.instance.Localize(tooltip.m_topic) + ": " + Localization.instance.Localize(tooltip.m_text).Replace("\n", " | "));
+                    System.Console.WriteLine(Grid(w[1]).m_inventory.GetItemAt(I(w[2]), I(w[3])) == null ? "[Tooltip] none, the slot is empty"
+                        : "[Tooltip] " + Localization.instance.Localize(tooltip.m_topic) + ": " + Localization.instance.Localize(tooltip.m_text).Replace("\n", " | "));
                     break;
                 case "drop":
                     Player.DropItem(Player.GetInventory(), Find(w[1]), I(w[2]));
@@ -198,14 +203,16 @@ namespace Example
                             System.Console.WriteLine("[Glow] " + chest.Key);
                     break;
                 default:
-                    Inventory inventory = InventoryOf(what);
-                    System.Console.WriteLine("[Show] " + what + ": " + string.Join(", ", inventory.GetAllItems()
-                        .OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
-                        .Select(i => i.m_gridPos + " " + Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack +
-                            (i.m_quality > 1 ? " q" + i.m_quality : "") + (i.m_equipped ? " (equipped)" : ""))));
+                    System.Console.WriteLine("[Show] " + what + ": " + Items(InventoryOf(what)));
                     break;
             }
         }
+
+        private static string Items(Inventory inventory) =>
+            string.Join(", ", inventory.GetAllItems()
+                .OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
+                .Select(i => i.m_gridPos + " " + Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack +
+                    (i.m_quality > 1 ? " q" + i.m_quality : "") + (i.m_equipped ? " (equipped)" : "")));
 
         // What the open panel shows: its title and size, the buttons of its row from left to right,
         // the search box, the grid's columns, and the slots that are framed.
@@ -226,6 +233,7 @@ namespace Example
             System.Console.WriteLine("[Panel] search box: " + (search == null || !search.gameObject.activeInHierarchy ? "none" : "in " + search.transform.parent.name + " \"" + search.text + "\""));
             int columns = Gui.m_containerGrid.m_elements.Select(e => ((RectTransform)e.transform).anchoredPosition.x).Distinct().Count();
             System.Console.WriteLine("[Panel] grid: " + columns + " columns, " + Gui.m_containerGrid.m_elements.Count + " slots");
+            System.Console.WriteLine("[Panel] shows: " + Items(Gui.m_containerGrid.m_inventory));
             foreach (InventoryGrid grid in new[] { Gui.m_containerGrid, Gui.m_playerGrid })
                 foreach (InventoryElement element in grid.m_elements)
                     foreach (Transform child in element.transform)

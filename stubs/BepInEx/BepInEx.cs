@@ -39,7 +39,7 @@ namespace BepInEx
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile();
+            Config = new ConfigFile(System.IO.Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
         }
 
         public ConfigFile Config { get; }
@@ -68,6 +68,23 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> _saved = new Dictionary<(string, string), string>();
+
+        // Reads the values saved in the settings file, "[Section]" lines followed by "Key = Value"
+        // lines; a setting bound later starts from its saved value.
+        public ConfigFile(string path)
+        {
+            string section = "";
+            foreach (string line in System.IO.File.Exists(path) ? System.IO.File.ReadAllLines(path) : new string[0])
+            {
+                string text = line.Trim();
+                int equals = text.IndexOf('=');
+                if (text.StartsWith("[") && text.EndsWith("]"))
+                    section = text.Substring(1, text.Length - 2);
+                else if (equals > 0 && !text.StartsWith("#"))
+                    _saved[(section, text.Substring(0, equals).Trim())] = text.Substring(equals + 1).Trim();
+            }
+        }
 
         public ConfigEntryBase this[string section, string key] => _entries[(section, key)];
 
@@ -80,6 +97,8 @@ namespace BepInEx.Configuration
                 return (ConfigEntry<T>)bound;
             ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue, configDescription);
             _entries[(section, key)] = entry;
+            if (_saved.TryGetValue((section, key), out string saved))
+                entry.SetSerializedValue(saved);
             return entry;
         }
     }

@@ -85,7 +85,11 @@ namespace Jotunn.Managers
     {
         public static CommandManager Instance { get; } = new CommandManager();
 
-        public void AddConsoleCommand(ConsoleCommand command) => global::Console.AddCommand(command.Name, command.Run);
+        public void AddConsoleCommand(ConsoleCommand command)
+        {
+            global::Console.AddCommand(command.Name, command.Run);
+            System.Console.WriteLine("[Info   :   Jotunn] Added console command " + command.Name);
+        }
     }
 
     public class LocalizationManager
