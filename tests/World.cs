@@ -23,11 +23,12 @@ internal static class World
     internal static string StartLog { get; }
 
     // A corner of the world of its own, far from other tests' chests: nothing open, the player at
-    // (X, 0, 0) facing +z.
+    // (X, 0, 0) facing +z, carrying nothing.
     internal static float Enter()
     {
         float x = ++_areas * 100f;
         Play("close", $"player {x} 0", "look none");
+        Player.m_localPlayer.GetInventory().GetAllItems().Clear();
         return x;
     }
 
