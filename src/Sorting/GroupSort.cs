@@ -46,7 +46,8 @@ internal static class GroupSort
         {
             // Arrange decides which chest holds which stacks, and SortContainer then only orders
             // each chest's own contents, so the order of these two steps matters.
-            Arrange(owned);
+            // A group that can't take every stack is left as Arrange put it back.
+            if (!Arrange(owned)) return;
 
             // Then each chest is sorted on its own.
             foreach (var container in owned)
@@ -66,7 +67,7 @@ internal static class GroupSort
         });
     }
 
-    private static void Arrange(List<Container> chests)
+    private static bool Arrange(List<Container> chests)
     {
         // How much of each kind every chest already holds, so a kind's own chest can be the one
         // that already holds most of it.
@@ -114,7 +115,7 @@ internal static class GroupSort
                 inventory.Clear();
                 inventory.AddRange(stacks);
             }
-            return;
+            return false;
         }
 
         // Plan creates an entry for every chest, so plan[container] always exists here.
@@ -133,6 +134,7 @@ internal static class GroupSort
                 items[i].m_gridPos = new Vector2i(i % width, i / width);
             inventory.Changed();
         }
+        return true;
     }
 
     /// Which stacks each chest should hold, or null when the group cannot take everything.
