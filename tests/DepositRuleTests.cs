@@ -10,14 +10,6 @@ namespace BetterChests.Tests;
 // Chest groups, where a dropped item is stored, how much fits, and what restocking takes.
 public class DepositRuleTests
 {
-    // The player's inventory is shared by every test: each test starts and ends with it empty.
-    private static void EmptyPlayer()
-    {
-        World.Play();
-        Player.m_localPlayer.GetInventory().m_inventory.Clear();
-        Player.m_localPlayer.GetInventory().Changed();
-    }
-
     // How many of the prefab lie on the ground within 50 m of x.
     private static int OnGround(string prefab, float x)
     {
@@ -34,127 +26,100 @@ public class DepositRuleTests
     [Fact]
     public void ClusterGapJoinsChestsEdgeToEdgeAndThroughOtherChests()
     {
-        EmptyPlayer();
         float x = World.Enter();
-        try
-        {
-            // 1.5 m wide chests: A-B and B-D are 0.9 m apart edge to edge (2.4 m centre to centre);
-            // A and D are 3.3 m apart, so D joins only through B; C is 1.1 m from D.
-            World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2"), Invariant($"chest D {x + 4.8f} 2"), Invariant($"chest C {x + 7.4f} 2"),
-                "give A Wood 1", "give B Wood 2", "give D Wood 4", "give C Wood 8", "give player Wood 1 1 1", "look A");
+        // 1.5 m wide chests: A-B and B-D are 0.9 m apart edge to edge (2.4 m centre to centre);
+        // A and D are 3.3 m apart, so D joins only through B; C is 1.1 m from D.
+        World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2"), Invariant($"chest D {x + 4.8f} 2"), Invariant($"chest C {x + 7.4f} 2"),
+            "give A Wood 1", "give B Wood 2", "give D Wood 4", "give C Wood 8", "give player Wood 1 1 1", "look A");
 
-            Assert.Contains("[Center] Restocked 7 items", World.Play("press R"));
+        Assert.Contains("[Center] Restocked 7 items", World.Play("press R"));
 
-            World.Play("set Auto Deposit.Cluster Gap 1.2");
-            Assert.Contains("[Center] Restocked 8 items", World.Play("press R"));
+        World.Play("set Auto Deposit.Cluster Gap 1.2");
+        Assert.Contains("[Center] Restocked 8 items", World.Play("press R"));
         }
         finally
         {
-            World.Play("set Auto Deposit.Cluster Gap 1", "look none");
-            EmptyPlayer();
+        World.Play("set Auto Deposit.Cluster Gap 1", "look none");
         }
     }
 
     [Fact]
     public void DropIsStoredOnlyWithinRadiusOfChestBoundsAndInTheThrowDirection()
     {
-        EmptyPlayer();
         try
         {
-            // The item lands at z 0.7: 3.9 m from the near edge of a chest at z 5.1 (4.4 m from its
-            // centre), 4.1 m from one at z 5.3.
-            float x = World.Enter();
-            World.Play($"chest N {x} 5.1");
-            Assert.Contains("[TopLeft] Stored Stone in N x8", Drop("Stone", 8, x));
+        // The item lands at z 0.7: 3.9 m from the near edge of a chest at z 5.1 (4.4 m from its
+        // centre), 4.1 m from one at z 5.3.
+        float x = World.Enter();
+        World.Play($"chest N {x} 5.1");
+        Assert.Contains("[TopLeft] Stored Stone in N x8", Drop("Stone", 8, x));
 
-            x = World.Enter();
-            World.Play($"chest F {x} 5.3");
-            string output = Drop("Stone", 8, x);
-            Assert.DoesNotContain("Stored", output);
-            Assert.Contains("left $item_stone on the ground: no usable chest within range", output);
-            Assert.Equal(8, OnGround("Stone", x));
+        x = World.Enter();
+        World.Play($"chest F {x} 5.3");
+        string output = Drop("Stone", 8, x);
+        Assert.DoesNotContain("Stored", output);
+        Assert.Contains("left $item_stone on the ground: no usable chest within range", output);
+        Assert.Equal(8, OnGround("Stone", x));
 
-            // A nearer chest behind the player is passed over for the one in front.
-            x = World.Enter();
-            World.Play($"chest Behind {x} -1.6", $"chest Front {x} 3.2");
-            Assert.Contains("[TopLeft] Stored Stone in Front x8", Drop("Stone", 8, x));
+        // A nearer chest behind the player is passed over for the one in front.
+        x = World.Enter();
+        World.Play($"chest Behind {x} -1.6", $"chest Front {x} 3.2");
+        Assert.Contains("[TopLeft] Stored Stone in Front x8", Drop("Stone", 8, x));
 
-            // The throw angle (60 degrees) is measured from the facing to the chest.
-            x = World.Enter();
-            World.Play($"chest S {x} 2.5");
-            Assert.Contains("[TopLeft] Stored Stone in S x8", Drop("Stone", 8, x, 50f));
-            output = Drop("Stone", 8, x, 70f);
-            Assert.DoesNotContain("Stored", output);
-            Assert.Contains("left $item_stone on the ground: no usable chest", output);
-        }
-        finally
-        {
-            EmptyPlayer();
-        }
+        // The throw angle (60 degrees) is measured from the facing to the chest.
+        x = World.Enter();
+        World.Play($"chest S {x} 2.5");
+        Assert.Contains("[TopLeft] Stored Stone in S x8", Drop("Stone", 8, x, 50f));
+        output = Drop("Stone", 8, x, 70f);
+        Assert.DoesNotContain("Stored", output);
+        Assert.Contains("left $item_stone on the ground: no usable chest", output);
     }
 
     [Fact]
     public void DropGoesToNearestChestHoldingItThenThroughAChestInUse()
     {
-        EmptyPlayer();
         float x = World.Enter();
-        try
-        {
-            // A is nearest but holds no stone; B (1x1) and C hold some, B nearer; U, in use, is
-            // the only link between B and C.
-            World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2 1 1"), Invariant($"chest U {x + 4.8f} 2"), Invariant($"chest C {x + 7.2f} 2"),
-                "give B Stone 42", "give U Stone 1", "give C Stone 1", "inuse U");
+        // A is nearest but holds no stone; B (1x1) and C hold some, B nearer; U, in use, is
+        // the only link between B and C.
+        World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2 1 1"), Invariant($"chest U {x + 4.8f} 2"), Invariant($"chest C {x + 7.2f} 2"),
+            "give B Stone 42", "give U Stone 1", "give C Stone 1", "inuse U");
 
-            Assert.Contains("[TopLeft] Stored Stone in B x8", Drop("Stone", 8, x));
-            // B is full now: the stone goes on through U to C, though A is nearer.
-            Assert.Contains("[TopLeft] Stored Stone in C x8", Drop("Stone", 8, x));
-            Assert.Contains("[Show] U: (0, 0) Stone x1", World.Play("show U"));
-            Assert.Contains("[Show] A: \n", World.Play("show A"));
-        }
-        finally
-        {
-            EmptyPlayer();
-        }
+        Assert.Contains("[TopLeft] Stored Stone in B x8", Drop("Stone", 8, x));
+        // B is full now: the stone goes on through U to C, though A is nearer.
+        Assert.Contains("[TopLeft] Stored Stone in C x8", Drop("Stone", 8, x));
+        Assert.Contains("[Show] U: (0, 0) Stone x1", World.Play("show U"));
+        Assert.Contains("[Show] A: \n", World.Play("show A"));
     }
 
     [Fact]
     public void DropTakesAllIntoAFreeSlotOtherwiseOnlyRoomInMatchingStacks()
     {
-        EmptyPlayer();
         float x = World.Enter();
-        try
-        {
-            // Room for 5 in the stack plus a free slot: all 8 go in.
-            World.Play($"chest Free {x} 2 2 1", "give Free Stone 45 0 0");
-            Assert.Contains("[TopLeft] Stored Stone in Free x8", Drop("Stone", 8, x));
-            Assert.Contains("[Show] Free: (0, 0) Stone x50, (1, 0) Stone x3", World.Play("show Free"));
+        // Room for 5 in the stack plus a free slot: all 8 go in.
+        World.Play($"chest Free {x} 2 2 1", "give Free Stone 45 0 0");
+        Assert.Contains("[TopLeft] Stored Stone in Free x8", Drop("Stone", 8, x));
+        Assert.Contains("[Show] Free: (0, 0) Stone x50, (1, 0) Stone x3", World.Play("show Free"));
 
-            // No free slot: 5 go into the stack, 3 stay on the ground.
-            x += 20f;
-            World.Play($"chest Full {x} 2 1 1", "give Full Stone 45");
-            string output = Drop("Stone", 8, x);
-            Assert.Contains("[TopLeft] Stored Stone in Full x5", output);
-            Assert.Contains("[Show] Full: (0, 0) Stone x50", World.Play("show Full"));
-            Assert.Equal(3, OnGround("Stone", x));
+        // No free slot: 5 go into the stack, 3 stay on the ground.
+        x += 20f;
+        World.Play($"chest Full {x} 2 1 1", "give Full Stone 45");
+        string output = Drop("Stone", 8, x);
+        Assert.Contains("[TopLeft] Stored Stone in Full x5", output);
+        Assert.Contains("[Show] Full: (0, 0) Stone x50", World.Play("show Full"));
+        Assert.Equal(3, OnGround("Stone", x));
 
-            // A knife never stacks: a chest full of one takes no other.
-            x += 20f;
-            World.Play($"chest Knives {x} 2 1 1", "give Knives KnifeCopper 1");
-            output = Drop("KnifeCopper", 1, x);
-            Assert.DoesNotContain("Stored", output);
-            Assert.Contains("left $item_knife_copper on the ground: the chests near it are full or in use", output);
-            Assert.Equal(1, OnGround("KnifeCopper", x));
-        }
-        finally
-        {
-            EmptyPlayer();
-        }
+        // A knife never stacks: a chest full of one takes no other.
+        x += 20f;
+        World.Play($"chest Knives {x} 2 1 1", "give Knives KnifeCopper 1");
+        output = Drop("KnifeCopper", 1, x);
+        Assert.DoesNotContain("Stored", output);
+        Assert.Contains("left $item_knife_copper on the ground: the chests near it are full or in use", output);
+        Assert.Equal(1, OnGround("KnifeCopper", x));
     }
 
     [Fact]
     public void RestockTopsUpPartialStacksOfTheSameTypeAcrossChestStacks()
     {
-        EmptyPlayer();
         float x = World.Enter();
         try
         {
@@ -174,7 +139,7 @@ public class DepositRuleTests
             // The raspberries are still partial but no chest holds any.
             Assert.Contains("[Center] Nothing to restock\nSkipped 1 chests in use", World.Play("press R"));
 
-            EmptyPlayer();
+            Player.m_localPlayer.GetInventory().m_inventory.Clear();
             World.Play("give player Wood 50", "give player AxeStone 1");
             output = World.Play("press R");
             Assert.Contains("[Center] Your stacks are already full", output);
@@ -183,7 +148,6 @@ public class DepositRuleTests
         finally
         {
             World.Play("look none");
-            EmptyPlayer();
         }
     }
 }

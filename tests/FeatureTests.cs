@@ -28,6 +28,7 @@ public class FeatureTests
     [Fact]
     public void ExampleScriptShowsEnglishTextOnly()
     {
+        World.Enter();
         string output = World.Play(File.ReadAllLines(Path.Combine(Solution(), "example", "sample.txt")));
 
         Assert.Contains("[Center] Restocked", output);

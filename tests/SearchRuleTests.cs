@@ -9,21 +9,12 @@ namespace BetterChests.Tests;
 // Storing through the search, upgrade material colours, key modifiers and chest requests.
 public class SearchRuleTests
 {
-    // The player's inventory is shared by every test: each test starts and ends with it empty.
-    private static void EmptyPlayer()
-    {
-        World.Play();
-        Player.m_localPlayer.GetInventory().m_inventory.Clear();
-        Player.m_localPlayer.GetInventory().Changed();
-    }
-
     private static Container ChestAt(string name, float x) =>
         ChestClusters.AllChests().Find(c => c.Container.m_name == name && c.Container.transform.position.x == x).Container;
 
     [Fact]
     public void SearchStoreTopsUpStacksFirstThenChestsHoldingTheKindAndTheOpenChestLast()
     {
-        EmptyPlayer();
         float x = World.Enter();
         try
         {
@@ -47,14 +38,12 @@ public class SearchRuleTests
         finally
         {
             World.Play("close");
-            EmptyPlayer();
         }
     }
 
     [Fact]
     public void DraggedPartOfAStackStoresOnlyThatAmountAndWhatDoesNotFitGoesBack()
     {
-        EmptyPlayer();
         float x = World.Enter();
         try
         {
@@ -74,14 +63,12 @@ public class SearchRuleTests
         finally
         {
             World.Play("close");
-            EmptyPlayer();
         }
     }
 
     [Fact]
     public void UpgradeMaterialColoursShowEnoughCarriedMadeUpByChestsOrShort()
     {
-        EmptyPlayer();
         try
         {
             // The next level takes Wood 1 and Copper 2.
@@ -92,7 +79,6 @@ public class SearchRuleTests
             Assert.Contains("<color=#8CE08C>Wood: 1 (carried 1, in chests 0)</color>", tooltip);
             Assert.Contains("<color=#FFB75E>Copper: 2 (carried 1, in chests 1)</color>", tooltip);
 
-            EmptyPlayer();
             x = World.Enter();
             World.Play($"chest N {x} 2", "give N Copper 1", "give player KnifeCopper 1 0 1", "interact N");
             tooltip = World.Play("hover player 0 1");
@@ -102,14 +88,12 @@ public class SearchRuleTests
         finally
         {
             World.Play("close");
-            EmptyPlayer();
         }
     }
 
     [Fact]
     public void KeepItemKeyHeldOnTheOtherSideStillMarksAnItem()
     {
-        EmptyPlayer();
         float x = World.Enter();
         try
         {
@@ -123,7 +107,6 @@ public class SearchRuleTests
         finally
         {
             World.Play("release RightAlt", "close");
-            EmptyPlayer();
         }
     }
 
