@@ -27,27 +27,27 @@ public class DepositRuleTests
     public void ClusterGapJoinsChestsEdgeToEdgeAndThroughOtherChests()
     {
         float x = World.Enter();
-        // 1.5 m wide chests: A-B and B-D are 0.9 m apart edge to edge (2.4 m centre to centre);
-        // A and D are 3.3 m apart, so D joins only through B; C is 1.1 m from D.
-        World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2"), Invariant($"chest D {x + 4.8f} 2"), Invariant($"chest C {x + 7.4f} 2"),
-            "give A Wood 1", "give B Wood 2", "give D Wood 4", "give C Wood 8", "give player Wood 1 1 1", "look A");
+        try
+        {
+            // 1.5 m wide chests: A-B and B-D are 0.9 m apart edge to edge (2.4 m centre to centre);
+            // A and D are 3.3 m apart, so D joins only through B; C is 1.1 m from D.
+            World.Play($"chest A {x} 2", Invariant($"chest B {x + 2.4f} 2"), Invariant($"chest D {x + 4.8f} 2"), Invariant($"chest C {x + 7.4f} 2"),
+                "give A Wood 1", "give B Wood 2", "give D Wood 4", "give C Wood 8", "give player Wood 1 1 1", "look A");
 
-        Assert.Contains("[Center] Restocked 7 items", World.Play("press R"));
+            Assert.Contains("[Center] Restocked 7 items", World.Play("press R"));
 
-        World.Play("set Auto Deposit.Cluster Gap 1.2");
-        Assert.Contains("[Center] Restocked 8 items", World.Play("press R"));
+            World.Play("set Auto Deposit.Cluster Gap 1.2");
+            Assert.Contains("[Center] Restocked 8 items", World.Play("press R"));
         }
         finally
         {
-        World.Play("set Auto Deposit.Cluster Gap 1", "look none");
+            World.Play("set Auto Deposit.Cluster Gap 1", "look none");
         }
     }
 
     [Fact]
     public void DropIsStoredOnlyWithinRadiusOfChestBoundsAndInTheThrowDirection()
     {
-        try
-        {
         // The item lands at z 0.7: 3.9 m from the near edge of a chest at z 5.1 (4.4 m from its
         // centre), 4.1 m from one at z 5.3.
         float x = World.Enter();
