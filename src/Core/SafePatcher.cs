@@ -28,8 +28,10 @@ internal static class SafePatcher
             var feature = type.GetCustomAttribute<FeatureAttribute>()?.Name;
             if (feature != null)
             {
-                // Each feature gets one setting, bound when its first patch class is met.
-                if (!config.Bind("Features", feature, true, "Turns the \"" + feature + "\" feature on or off. Takes effect after a restart.").Value || failed.Contains(feature)) continue;
+                // Each feature gets one setting, bound when its first patch class is met. A feature
+                // that is off, or whose patch failed, gets no more patches.
+                var on = config.Bind("Features", feature, true, "Turns the \"" + feature + "\" feature on or off. Takes effect after a restart.").Value;
+                if (!on || failed.Contains(feature)) continue;
                 if (!byFeature.TryGetValue(feature, out var done)) byFeature[feature] = done = [];
                 done.Add(type);
             }
