@@ -75,6 +75,7 @@ public class ChestKeyTests
             string combo = World.Play("press LeftControl H", "show A");
             Assert.DoesNotContain("Debug key", combo);
             Assert.Contains("[Show] A: (0, 0) Wood x5, (1, 0) Stone x5", combo);
+            Assert.Contains("[Center] Sorted A", World.Play("press RightControl H"));
         }
         finally
         {

@@ -17,19 +17,20 @@ public class DepositTests
     }
 
     [Fact]
-    public void KeepItemMarksAndUnmarksWithAGoldFrame()
+    public void KeepItemMarksAndUnmarksWithAGoldFrameWithEitherAltHeld()
     {
         float x = World.Enter();
-        World.Play($"chest A {x} 2", "give player Raspberry 5 0 0", "give player Wood 20 1 1", "interact A", "hold LeftAlt");
+        World.Play($"chest A {x} 2", "give player Raspberry 5 0 0", "give player Wood 20 1 1", "interact A");
         try
         {
-            Assert.Contains("[Panel] player slot (1, 1): BetterChests_KeepFrame", World.Play("rclick player 1 1", "show panel"));
             Assert.DoesNotContain("BetterChests_KeepFrame", World.Play("rclick player 1 1", "show panel"));
+            Assert.Contains("[Panel] player slot (1, 1): BetterChests_KeepFrame", World.Play("hold LeftAlt", "rclick player 1 1", "release LeftAlt", "show panel"));
+            Assert.DoesNotContain("BetterChests_KeepFrame", World.Play("hold RightAlt", "rclick player 1 1", "show panel"));
             Assert.Contains("[Center] Hotbar and equipped items are always kept", World.Play("rclick player 0 0"));
         }
         finally
         {
-            World.Play("release LeftAlt");
+            World.Play("release LeftAlt", "release RightAlt");
         }
     }
 

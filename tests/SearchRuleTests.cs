@@ -92,42 +92,6 @@ public class SearchRuleTests
     }
 
     [Fact]
-    public void KeepItemKeyHeldOnTheOtherSideStillMarksAnItem()
-    {
-        float x = World.Enter();
-        try
-        {
-            World.Play($"chest K {x} 2", "give player Wood 10 1 1", "interact K", "rclick player 1 1");
-            Assert.DoesNotContain("BetterChests_KeepFrame", World.Play("show panel"));
-
-            // The key is LeftAlt; RightAlt is held.
-            World.Play("hold RightAlt", "rclick player 1 1", "release RightAlt");
-            Assert.Contains("[Panel] player slot (1, 1): BetterChests_KeepFrame", World.Play("show panel"));
-        }
-        finally
-        {
-            World.Play("release RightAlt", "close");
-        }
-    }
-
-    [Fact]
-    public void KeyWithAModifierActsOnlyWithEitherSideOfTheModifierHeld()
-    {
-        float x = World.Enter();
-        try
-        {
-            World.Play($"chest S {x} 2", "give S Wood 5", "look S", "set Keybinds.Sort Modifier Ctrl");
-            Assert.DoesNotContain("Sorted", World.Play("press H"));
-            Assert.Contains("[Center] Sorted S", World.Play("press LeftControl H"));
-            Assert.Contains("[Center] Sorted S", World.Play("press RightControl H"));
-        }
-        finally
-        {
-            World.Play("set Keybinds.Sort Modifier None", "look none");
-        }
-    }
-
-    [Fact]
     public void ChestRequestsAnswerTheOpenChestAtOnceShareOneRequestAndRefuseAfterFiveSeconds()
     {
         float x = World.Enter();
