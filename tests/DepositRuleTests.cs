@@ -41,7 +41,7 @@ public class DepositRuleTests
         }
         finally
         {
-            World.Play("set Auto Deposit.Cluster Gap 1", "look none");
+            World.Play("set Auto Deposit.Cluster Gap 1");
         }
     }
 
@@ -121,33 +121,26 @@ public class DepositRuleTests
     public void RestockTopsUpPartialStacksOfTheSameTypeAcrossChestStacks()
     {
         float x = World.Enter();
-        try
-        {
-            World.Play($"chest R {x} 2", Invariant($"chest U {x + 2f} 2"),
-                "give R Stone 10 0 0 2", "give R Stone 15 1 0", "give R Stone 10 2 0", "give R Wood 20 3 0", "give R Copper 5 4 0",
-                "give U Stone 10", "inuse U",
-                "give player Stone 30 0 1", "give player Wood 50 1 1", "give player Raspberry 5 2 1", "look R");
+        World.Play($"chest R {x} 2", Invariant($"chest U {x + 2f} 2"),
+            "give R Stone 10 0 0 2", "give R Stone 15 1 0", "give R Stone 10 2 0", "give R Wood 20 3 0", "give R Copper 5 4 0",
+            "give U Stone 10", "inuse U",
+            "give player Stone 30 0 1", "give player Wood 50 1 1", "give player Raspberry 5 2 1", "look R");
 
-            // 15 from the first quality 1 stack, which goes, and 5 of the next; the quality 2 stone, the
-            // full wood and the chest in use are left alone.
-            string output = World.Play("press R");
-            Assert.Contains("[Center] Restocked 20 items\nSkipped 1 chests in use", output);
-            Assert.Contains("[Show] R: (0, 0) Stone x10 q2, (2, 0) Stone x5, (3, 0) Wood x20, (4, 0) Copper x5\n", World.Play("show R"));
-            Assert.Contains("[Show] player: (0, 1) Stone x50, (1, 1) Wood x50, (2, 1) Raspberries x5\n", World.Play("show player"));
-            Assert.Contains("[Show] U: (0, 0) Stone x10\n", World.Play("show U"));
+        // 15 from the first quality 1 stack, which goes, and 5 of the next; the quality 2 stone, the
+        // full wood and the chest in use are left alone.
+        string output = World.Play("press R");
+        Assert.Contains("[Center] Restocked 20 items\nSkipped 1 chests in use", output);
+        Assert.Contains("[Show] R: (0, 0) Stone x10 q2, (2, 0) Stone x5, (3, 0) Wood x20, (4, 0) Copper x5\n", World.Play("show R"));
+        Assert.Contains("[Show] player: (0, 1) Stone x50, (1, 1) Wood x50, (2, 1) Raspberries x5\n", World.Play("show player"));
+        Assert.Contains("[Show] U: (0, 0) Stone x10\n", World.Play("show U"));
 
-            // The raspberries are still partial but no chest holds any.
-            Assert.Contains("[Center] Nothing to restock\nSkipped 1 chests in use", World.Play("press R"));
+        // The raspberries are still partial but no chest holds any.
+        Assert.Contains("[Center] Nothing to restock\nSkipped 1 chests in use", World.Play("press R"));
 
-            Player.m_localPlayer.GetInventory().m_inventory.Clear();
-            World.Play("give player Wood 50", "give player AxeStone 1");
-            output = World.Play("press R");
-            Assert.Contains("[Center] Your stacks are already full", output);
-            Assert.DoesNotContain("Skipped", output);
-        }
-        finally
-        {
-            World.Play("look none");
-        }
+        Player.m_localPlayer.GetInventory().m_inventory.Clear();
+        World.Play("give player Wood 50", "give player AxeStone 1");
+        output = World.Play("press R");
+        Assert.Contains("[Center] Your stacks are already full", output);
+        Assert.DoesNotContain("Skipped", output);
     }
 }
