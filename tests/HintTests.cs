@@ -24,7 +24,7 @@ public class HintTests
     public void UpgradableItemListsItsNextLevelsMaterialsAndTheChestsToVisitGlow()
     {
         float x = World.Enter();
-        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", "give A Copper 1", "give B Wood 3", "give player KnifeCopper 1 1 1 2", "give player Wood 2 2 1", "interact A");
+        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", "give A Copper 1", "give B Wood 3", "give player KnifeCopper 1 1 1 2", "give player Wood 2 2 1", "give A KnifeCopper 1 1 0 2", "interact A");
 
         string tooltip = World.Play("hover player 1 1");
         Assert.Contains("<color=#FFB75E>Level 3 at Forge level 3 takes:</color>", tooltip);
@@ -33,5 +33,6 @@ public class HintTests
         string glow = World.Play("show glow");
         Assert.Contains("[Glow] A", glow);
         Assert.DoesNotContain("[Glow] B", glow);
+        Assert.Contains("Copper: 2 (carried 0, in chests 1)", World.Play("hover chest 1 0"));
     }
 }

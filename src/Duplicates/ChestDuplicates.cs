@@ -192,7 +192,7 @@ namespace BetterChests.Duplicates
                         bool inChest = grid == gui.m_containerGrid;
                         text += "\n<color=" + TooltipColour + ">" + HoldersText(inChest, Holders.Count, amount) + "</color>";
                     }
-                    text += UpgradeMaterials.TooltipText(item, chests);
+                    text += UpgradeMaterials.TooltipText(item, Nearby);
                 }
             }
             tooltip.Set(item.m_shared.m_name, text, grid.m_tooltipAnchor);
@@ -230,7 +230,7 @@ namespace BetterChests.Duplicates
             if (chests != null)
             {
                 ToVisit.Clear();
-                UpgradeMaterials.ChestsToVisit(_hoverItem, chests, ToVisit);
+                UpgradeMaterials.ChestsToVisit(_hoverItem, Nearby, ToVisit);
                 foreach (Container chest in ToVisit)
                 {
                     GlowTargets.Add(chest.m_nview.gameObject);
