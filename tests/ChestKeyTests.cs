@@ -13,6 +13,7 @@ public class ChestKeyTests
 
         Assert.Contains("[Center] Took 25 items from A", World.Play("press T"));
         Assert.Contains("[Show] player: (0, 0) Wood x20, (1, 0) Stone x5", World.Play("show player"));
+        Assert.Contains("[Show] A: (0, 0) Coins x5", World.Play("give player Coins 5 2 1", "press F", "show A"));
         string refused = World.Play("inuse B", "look B", "press T", "show B");
         Assert.Contains("[Center] It's in use", refused);
         Assert.Contains("[Show] B: (0, 0) Wood x7", refused);
@@ -42,10 +43,11 @@ public class ChestKeyTests
             Assert.Contains("[<color=yellow><b>R</b></color>] Restock  [<color=yellow><b>T</b></color>] Take all", hover);
             Assert.Contains("[<color=yellow><b>F</b></color>] Deposit all  [<color=yellow><b>G</b></color>] Place stacks", hover);
             Assert.Contains("[<color=yellow><b>Ctrl + H</b></color>] Sort  [<color=yellow><b>Shift + Ctrl + H</b></color>] Sort group", hover);
+            Assert.DoesNotContain("Restock", World.Play("set Chest Keys.Hover Hints false", "look none", "look A"));
         }
         finally
         {
-            World.Play("set Keybinds.Sort Modifier None");
+            World.Play("set Keybinds.Sort Modifier None", "set Chest Keys.Hover Hints true");
         }
     }
 
@@ -76,6 +78,7 @@ public class ChestKeyTests
             Assert.DoesNotContain("Debug key", combo);
             Assert.Contains("[Show] A: (0, 0) Wood x5, (1, 0) Stone x5", combo);
             Assert.Contains("[Center] Sorted A", World.Play("press RightControl H"));
+            Assert.Contains("[TopLeft] Debug key H", World.Play("press H"));
         }
         finally
         {

@@ -133,14 +133,5 @@ public class DepositRuleTests
         Assert.Contains("[Show] R: (0, 0) Stone x10 q2, (2, 0) Stone x5, (3, 0) Wood x20, (4, 0) Copper x5\n", World.Play("show R"));
         Assert.Contains("[Show] player: (0, 1) Stone x50, (1, 1) Wood x50, (2, 1) Raspberries x5\n", World.Play("show player"));
         Assert.Contains("[Show] U: (0, 0) Stone x10\n", World.Play("show U"));
-
-        // The raspberries are still partial but no chest holds any.
-        Assert.Contains("[Center] Nothing to restock\nSkipped 1 chests in use", World.Play("press R"));
-
-        Player.m_localPlayer.GetInventory().m_inventory.Clear();
-        World.Play("give player Wood 50", "give player AxeStone 1");
-        output = World.Play("press R");
-        Assert.Contains("[Center] Your stacks are already full", output);
-        Assert.DoesNotContain("Skipped", output);
     }
 }

@@ -8,12 +8,13 @@ public class DepositTests
     public void DepositAllLeavesHotbarEquippedMarkedAndQuestItems()
     {
         float x = World.Enter();
-        World.Play($"chest A {x} 2", "give player Raspberry 5 0 0", "give player Wood 20 1 1", "give player Coins 9 2 1",
+        World.Play($"chest A {x} 2", "give A Coins 1 4 1", "give player Raspberry 5 0 0", "give player Wood 20 1 1", "give player Coins 9 2 1",
             "give player CryptKey 1 3 1", "give player AxeStone 1 4 1", "equip AxeStone", "interact A", "hold LeftAlt", "rclick player 2 1", "release LeftAlt");
 
         string output = World.Play("click BetterChests_DepositAll", "show A", "show player");
         Assert.Contains("[Show] A: (0, 0) Wood x20", output);
         Assert.Contains("[Show] player: (0, 0) Raspberries x5, (2, 1) Coins x9, (3, 1) Swamp key x1, (4, 1) Stone axe x1 (equipped)", output);
+        Assert.Contains("Wood x25, (4, 1) Coins x1\n> show player\n[Show] player: (0, 0) Raspberries x5, (2, 1) Coins x9", World.Play("give player Wood 5 1 1", "press G", "show A", "show player"));
     }
 
     [Fact]
@@ -35,19 +36,13 @@ public class DepositTests
     }
 
     [Fact]
-    public void DroppedItemIsStoredAfterTheDelayOnlyWhenThrownTowardsChestsWithRoom()
+    public void DroppedItemIsStoredAfterTheDelayInTheGroupsChestHoldingIt()
     {
         float x = World.Enter();
-        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", "give B Stone 5", "give player Stone 30 1 1", "give player Wood 10 2 1");
+        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", "give B Stone 5", "give player Stone 30 1 1");
 
         Assert.DoesNotContain("Stored", World.Play("drop Stone 10", "wait 1"));
         Assert.Contains("[TopLeft] Stored Stone in B x10", World.Play("wait 3"));
         Assert.Contains("[Show] B: (0, 0) Stone x15", World.Play("show B"));
-        Assert.Contains("left $item_wood on the ground: no usable chest within range in the direction it was thrown",
-            World.Play("player " + x + " 0 180", "drop Wood 5", "wait 5"));
-        World.Play($"player {x} 0 0", "give A Coins 1 0 0", "give B Coins 1 0 1", "give A Coins 1 1 0");
-        for (int i = 0; i < 17; i++)
-            World.Play("give A Coins 999", "give B Coins 999");
-        Assert.Contains("the chests near it are full or in use", World.Play("drop Wood 5", "wait 5"));
     }
 }

@@ -8,7 +8,7 @@ public class HintTests
     public void DuplicatesInTheGroupGetAFrameATooltipLineAndAGlow()
     {
         float x = World.Enter();
-        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", $"chest C {x + 3.2f} 2", "give A Wood 5", "give A Stone 5", "give B Wood 7", "give C Wood 1", "interact A");
+        World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", $"chest C {x + 3.2f} 2", "give A Wood 5", "give A Stone 5", "give B Wood 7", "give C Wood 1", "give player Wood 1 1 1", "interact A");
 
         string panel = World.Play("show panel");
         Assert.Contains("[Panel] chest slot (0, 0): BetterChests_DuplicateFrame", panel);
@@ -18,6 +18,7 @@ public class HintTests
         Assert.Contains("[Glow] B", glow);
         Assert.Contains("[Glow] C", glow);
         Assert.DoesNotContain("[Glow] A", glow);
+        Assert.Contains("In 3 nearby chests: 13", World.Play("hover player 1 1"));
     }
 
     [Fact]

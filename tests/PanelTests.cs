@@ -39,7 +39,9 @@ public class PanelTests
         Assert.Contains("split dialog: 12/20", World.Play("click BetterChests_SplitPlus", "press RightArrow", "show panel"));
         Assert.Contains("split dialog: 11/20", World.Play("press LeftArrow", "show panel"));
         Assert.Contains("[Show] A: (0, 0) Wood x11", World.Play("click OK", "slot chest 0 0", "show A"));
-        Assert.Contains("split dialog: 6/11", World.Play("focus", "type wood", "slot chest 0 0 split", "show panel"));
+        string ends = World.Play("give player Stone 2 2 1", "slot player 2 1 split", "click BetterChests_SplitMinus", "click BetterChests_SplitPlus", "click BetterChests_SplitPlus");
+        Assert.Contains("no button BetterChests_SplitMinus", ends);
+        Assert.Contains("no button BetterChests_SplitPlus", ends);
     }
 
     [Fact]
@@ -52,7 +54,9 @@ public class PanelTests
             string hints = World.Play("set Keybinds.Restock Y", "show hints");
             Assert.Contains("[<color=yellow><b>Y</b></color>] Restock  [<color=yellow><b>T</b></color>] Take all", hints);
             Assert.Contains("[<color=yellow><b>Shift + H</b></color>] Sort group", hints);
-            Assert.DoesNotContain("Restock", World.Play("close", "show hints"));
+            World.Play("close");
+            InventoryGui.instance.Show(null);
+            Assert.DoesNotContain("Restock", World.Play("wait 0.1", "show hints"));
         }
         finally
         {
@@ -67,7 +71,9 @@ public class PanelTests
         World.Play($"chest A {x} 2", $"chest B {x + 1.6f} 2", "give A Wood 20", "give A Stone 3", "give B Wood 15", "give B Stone 10",
             "give B Raspberry 5", "give player Stone 50 2 1", "give player Wood 4 3 1", "interact A", "focus", "type wo");
 
-        Assert.Contains("[Panel] shows: (0, 0) Wood x20, (1, 0) Wood x15", World.Play("show panel"));
+        string panel = World.Play("show panel");
+        Assert.Contains("[Panel] shows: (0, 0) Wood x20, (1, 0) Wood x15", panel);
+        Assert.DoesNotContain("DuplicateFrame", panel);
         Assert.Contains("[Show] player: (2, 1) Stone x50, (3, 1) Wood x19", World.Play("slot chest 1 0", "show player"));
         // Shift-click stores in the group: existing stacks are topped up first.
         Assert.Contains("[Show] B: (1, 0) Stone x50, (2, 0) Raspberries x5", World.Play("type sto", "slot player 2 1 move", "show B"));

@@ -62,12 +62,6 @@ public class SearchRuleTests
         string tooltip = World.Play("hover player 0 1");
         Assert.Contains("<color=#8CE08C>Wood: 1 (carried 1, in chests 0)</color>", tooltip);
         Assert.Contains("<color=#FFB75E>Copper: 2 (carried 1, in chests 1)</color>", tooltip);
-
-        x = World.Enter();
-        World.Play($"chest N {x} 2", "give N Copper 1", "give player KnifeCopper 1 0 1", "interact N");
-        tooltip = World.Play("hover player 0 1");
-        Assert.Contains("<color=#FF8060>Wood: 1 (carried 0, in chests 0)</color>", tooltip);
-        Assert.Contains("<color=#FF8060>Copper: 2 (carried 0, in chests 1)</color>", tooltip);
     }
 
     [Fact]

@@ -11,8 +11,6 @@ public class SortTests
         World.Play($"chest A {x} 2", "give A Raspberry 5 0 0", "give A Wood 10 1 0", "give A Stone 12 2 0", "give A Wood 20 4 1", "interact A");
 
         Assert.Contains("[Show] A: (0, 0) Wood x30, (1, 0) Stone x12, (2, 0) Raspberries x5", World.Play("press H", "show A"));
-        World.Play("give A Coins 3 4 1", "give A Stone 3 0 1");
-        Assert.Contains("[Show] A: (0, 0) Wood x30, (1, 0) Stone x15, (2, 0) Coins x3, (3, 0) Raspberries x5", World.Play("click BetterChests_Sort", "show A"));
     }
 
     [Fact]

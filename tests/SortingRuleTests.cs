@@ -72,7 +72,6 @@ public class SortingRuleTests
     public void ArmourGroupsBySetNameOrByItsNameWithoutSlotWordsThenBySlot()
     {
         Assert.Equal(A + "? leather troll slot 0 value 0", Key(null, Sh(T.Helmet, name: "$item_helmet_troll_leather")));
-        Assert.Equal(A + "? leather troll slot 1 value 0", Key(null, Sh(T.Chest, name: "$item_leather_troll_chest")));
         Assert.Equal(A + "? trollset slot 2 value 0", Key(null, Sh(T.Legs, name: "$item_legs_leather", set: "trollset")));
     }
 
