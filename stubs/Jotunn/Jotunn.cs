@@ -36,12 +36,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
@@ -121,7 +116,6 @@ namespace Jotunn.Managers
             rect.anchoredPosition = position;
             rect.sizeDelta = new Vector2(width, height);
             InputField field = go.AddComponent<InputField>();
-            field.contentType = contentType;
             field.textComponent = Label(go.transform, "Text", "", fontSize);
             field.placeholder = Label(go.transform, "Placeholder", placeholderText, fontSize);
             return go;
@@ -132,8 +126,6 @@ namespace Jotunn.Managers
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             Text label = go.AddComponent<Text>();
-            label.text = text;
-            label.fontSize = fontSize;
             return label;
         }
     }

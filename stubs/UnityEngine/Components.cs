@@ -36,7 +36,6 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     }
 
     public sealed class Canvas : Behaviour
@@ -58,15 +57,13 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException("Could not create sprite: the rect lies outside the texture.");
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite();
         }
     }
 
@@ -91,18 +88,14 @@ namespace UnityEngine
         {
             if (colors == null || colors.Length < pixels.Length)
                 throw new ArgumentException("SetPixels32: the array holds fewer than width * height colours.");
-            pixels = (Color32[])colors.Clone();
-            Array.Resize(ref pixels, width * height);
         }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
     }
 
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        Shader() { }
 
         public static int PropertyToID(string name)
         {

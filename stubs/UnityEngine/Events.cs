@@ -11,11 +11,7 @@ namespace UnityEngine.Events
     {
         internal List<Delegate> calls = new List<Delegate>();
 
-        public void RemoveAllListeners() => calls.Clear();
-        public int GetListenerCount() => calls.Count;
-
         internal void Add(Delegate call) { if (call != null) calls.Add(call); }
-        internal void Remove(Delegate call) => calls.RemoveAll(c => c.Equals(call));
 
         // A copy of the event with the same listeners, as an instantiated component gets.
         internal UnityEventBase Copy()
@@ -29,7 +25,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
@@ -40,7 +35,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {

@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
@@ -24,10 +23,7 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false, null, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)Copy(original, parent, worldPositionStays, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -37,7 +33,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { if (obj) EngineLoop.pending.Add(obj); }
         public static void DestroyImmediate(Object obj) { if (obj) obj.DestroyNow(); }
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() => destroyed = true;
         internal virtual void ResetCopy() { }
@@ -143,7 +138,6 @@ namespace UnityEngine
         internal List<Component> comps = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -220,19 +214,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in comps) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in comps) if (c is T t) list.Add(t);
-            return list.ToArray();
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -307,9 +288,6 @@ namespace UnityEngine
         public override string name { get => go.name; set => go.name = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
@@ -421,7 +399,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.unscaledTime += deltaTime;
             behaviours.RemoveAll(b => b.destroyed);
             var frame = behaviours.ToArray();
             foreach (var b in frame)
@@ -446,12 +423,10 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float unscaledTime { get; internal set; }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }

@@ -31,23 +31,9 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentT is null ? lscale : Vector3.Scale(parentT.lossyScale, lscale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
 
-        public Transform root
-        {
-            get
-            {
-                var t = this;
-                while (t.parentT is not null) t = t.parentT;
-                return t;
-            }
-        }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Transform Find(string n)
@@ -59,23 +45,6 @@ namespace UnityEngine
         }
 
         internal List<Transform> Siblings => parentT is null ? roots : parentT.children;
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
-
-        public void SetAsLastSibling()
-        {
-            var siblings = Siblings;
-            siblings.Remove(this);
-            siblings.Add(this);
-        }
-
-        public bool IsChildOf(Transform parent)
-        {
-            for (var t = this; t is not null; t = t.parentT)
-                if (t == parent) return true;
-            return false;
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

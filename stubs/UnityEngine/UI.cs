@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum HorizontalWrapMode { Wrap, Overflow }
 }
 
 namespace UnityEngine.UI
@@ -21,19 +20,14 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        float fill = 1f;
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
     }
 
     public class Text : Graphic
     {
-        public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public HorizontalWrapMode horizontalOverflow { get; set; }
     }
 
     public class Selectable : MonoBehaviour
@@ -65,7 +59,6 @@ namespace UnityEngine.UI
         public string text { get => value; set => SetText(value, true); }
         public bool isFocused { get; private set; }
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
@@ -93,8 +86,6 @@ namespace UnityEngine.UI
             if (characterLimit > 0 && input.Length > characterLimit) input = input.Substring(0, characterLimit);
             if (input == value) return;
             value = input;
-            var hidden = contentType == ContentType.Password || contentType == ContentType.Pin;
-            if (textComponent != null) textComponent.text = hidden ? new string('*', value.Length) : value;
             if (placeholder != null) placeholder.enabled = value.Length == 0;
             if (notify) onValueChanged.Invoke(value);
         }
@@ -113,8 +104,6 @@ namespace UnityEngine.UI
         public float value { get => current; set => Set(value, true); }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
         void Set(float input, bool notify)
         {
             var v = Mathf.Clamp(input, min, max);
@@ -127,15 +116,11 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        float current, fraction = 0.2f;
-        public float value { get => current; set => current = Mathf.Clamp01(value); }
-        public float size { get => fraction; set => fraction = Mathf.Clamp01(value); }
     }
 
     public abstract class LayoutGroup : MonoBehaviour
     {
         internal override bool NeedsRect => true;
-        internal virtual void Layout() { }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -152,7 +137,7 @@ namespace UnityEngine.UI
         void LateUpdate() => Layout();
 
         // Left to right in sibling order, each child pinned by its top-left corner.
-        internal override void Layout()
+        internal void Layout()
         {
             var self = (RectTransform)transform;
             var kids = new List<RectTransform>();
@@ -173,15 +158,6 @@ namespace UnityEngine.UI
                 kid.anchoredPosition = new Vector2(x, 0f);
                 x += w + spacing;
             }
-        }
-    }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
-        {
-            var group = layoutRoot.GetComponent<LayoutGroup>();
-            if (group != null) group.Layout();
         }
     }
 }

@@ -8,13 +8,10 @@ using UnityEngine.UI;
 
 public class UIInputHandler : MonoBehaviour
 {
-    public Action<UIInputHandler> m_onLeftClick;
-    public Action<UIInputHandler> m_onRightDown;
 }
 
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey = "";
     public GameObject m_hint;
 }
 
@@ -82,9 +79,6 @@ public class InventoryGrid : MonoBehaviour
                     ((RectTransform)go.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
                     InventoryElement element = go.GetComponent<InventoryElement>();
                     element.Position = new Vector2i(x, y);
-                    UIInputHandler handler = go.GetComponent<UIInputHandler>();
-                    handler.m_onLeftClick = OnLeftClick;
-                    handler.m_onRightDown = OnRightDown;
                     m_elements.Add(element);
                 }
         }

@@ -111,14 +111,12 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    public string m_name;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_width;
     private readonly int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -285,7 +283,6 @@ public class Recipe
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
 
     public class Requirement
@@ -307,7 +304,6 @@ public class CraftingStation : MonoBehaviour
 
 public class StatusEffect
 {
-    public string m_name = "";
 }
 
 public class SE_Stats : StatusEffect

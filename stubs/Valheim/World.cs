@@ -354,7 +354,6 @@ public class ZInput
     {
         public KeyCode m_key;
         public bool m_down;
-        public bool m_held;
     }
 
     private ZInput()
@@ -377,12 +376,11 @@ public class ZInput
     public static bool GetKeyDown(KeyCode key) => instance.m_down.Contains(key);
     public static bool GetKey(KeyCode key) => instance.m_held.Contains(key);
     public static bool GetButtonDown(string name) => instance.m_buttons.TryGetValue(name, out ButtonDef button) && button.m_down;
-    public static bool GetButton(string name) => instance.m_buttons.TryGetValue(name, out ButtonDef button) && button.m_held;
 
     public static void ResetButtonStatus(string name)
     {
         if (instance.m_buttons.TryGetValue(name, out ButtonDef button))
-            button.m_down = button.m_held = false;
+            button.m_down = false;
     }
 
     public void Update(float dt)
@@ -394,7 +392,6 @@ public class ZInput
         foreach (ButtonDef button in m_buttons.Values)
         {
             button.m_down = m_down.Contains(button.m_key);
-            button.m_held = m_held.Contains(button.m_key);
         }
     }
 }
