@@ -116,17 +116,16 @@ namespace Jotunn.Managers
             rect.anchoredPosition = position;
             rect.sizeDelta = new Vector2(width, height);
             InputField field = go.AddComponent<InputField>();
-            field.textComponent = Label(go.transform, "Text", "", fontSize);
-            field.placeholder = Label(go.transform, "Placeholder", placeholderText, fontSize);
+            field.textComponent = Label(go.transform, "Text");
+            field.placeholder = Label(go.transform, "Placeholder");
             return go;
         }
 
-        private static Text Label(Transform parent, string name, string text, int fontSize)
+        private static Text Label(Transform parent, string name)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
-            Text label = go.AddComponent<Text>();
-            return label;
+            return go.AddComponent<Text>();
         }
     }
 }
