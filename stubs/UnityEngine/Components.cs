@@ -69,14 +69,11 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        Color32[] pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D needs a positive width and height.");
             this.width = width;
             this.height = height;
-            pixels = new Color32[width * height];
         }
 
         public int width { get; }
@@ -86,7 +83,7 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors == null || colors.Length < pixels.Length)
+            if (colors == null || colors.Length < width * height)
                 throw new ArgumentException("SetPixels32: the array holds fewer than width * height colours.");
         }
 
