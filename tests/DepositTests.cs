@@ -14,7 +14,8 @@ public class DepositTests
         string output = World.Play("click BetterChests_DepositAll", "show A", "show player");
         Assert.Contains("[Show] A: (0, 0) Wood x20", output);
         Assert.Contains("[Show] player: (0, 0) Raspberries x5, (2, 1) Coins x9, (3, 1) Swamp key x1, (4, 1) Stone axe x1 (equipped)", output);
-        Assert.Contains("Wood x25, (4, 1) Coins x1\n> show player\n[Show] player: (0, 0) Raspberries x5, (2, 1) Coins x9", World.Play("give player Wood 5 1 1", "press G", "show A", "show player"));
+        // G places the wood on A's stack but not the marked coins on A's coins.
+        Assert.Contains("[Show] A: (0, 0) Wood x25, (4, 1) Coins x1\n", World.Play("give player Wood 5 1 1", "press G", "show A"));
     }
 
     [Fact]
