@@ -364,10 +364,13 @@ namespace BetterChests
             }
 
             // Collected first because Next can add to Awaiting, which can't change while it is
-            // being enumerated.
+            // being enumerated. Next also forgets stale requests, so a later one may be gone.
             foreach (Container container in forgotten)
             {
-                List<Deposit> deposits = Awaiting[container];
+                if (!Awaiting.TryGetValue(container, out List<Deposit> deposits))
+                {
+                    continue;
+                }
                 Awaiting.Remove(container);
                 OpenedByPlayer.Remove(container);
                 foreach (Deposit deposit in deposits)

@@ -101,10 +101,10 @@ public class SortingRuleTests
         return go;
     }
 
-    static Recipe Recipe(GameObject item, GameObject from, CraftingStation at = null) => new Recipe
+    static Recipe Recipe(GameObject item, CraftingStation at, params GameObject[] from) => new Recipe
     {
         m_item = item.GetComponent<ItemDrop>(), m_craftingStation = at,
-        m_resources = new[] { new Piece.Requirement { m_resItem = from.GetComponent<ItemDrop>() } },
+        m_resources = from.Select(f => new Piece.Requirement { m_resItem = f.GetComponent<ItemDrop>() }).ToArray(),
     };
 
     [Fact]
@@ -123,8 +123,9 @@ public class SortingRuleTests
         GameObject stick = NewItem("TestStick", T.Material), plank = NewItem("TestPlank", T.Material),
             helmet = NewItem("Helmet_TestSet", T.Helmet), legs = NewItem("Legs_TestSet", T.Legs);
         var items = new[] { stick, plank, helmet, legs };
-        // Wood gets tier 1 from a source; TestStick has a cheap and a dear route.
-        var recipes = new[] { Recipe(stick, wood), Recipe(stick, copper), Recipe(plank, wood, forge), Recipe(helmet, wood), Recipe(legs, copper) };
+        // Wood gets tier 1 from a source; TestStick has a cheap and a dear route. Copper's tier comes
+        // from a conversion listed after the recipes, and still raises Legs_TestSet above wood's.
+        var recipes = new[] { Recipe(stick, null, wood), Recipe(stick, null, copper), Recipe(plank, forge, wood), Recipe(helmet, null, wood), Recipe(legs, null, wood, copper) };
         try
         {
             ZoneSystem.instance.m_vegetation.Add(source);

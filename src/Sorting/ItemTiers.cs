@@ -337,11 +337,15 @@ internal static class ItemTiers
             }
         }
 
-        // Results lowered earlier in a pass are already visible to later recipes in that pass. If
-        // tiers are still moving after ten passes, they stay as they are.
+        // World sources only. Each pass starts again from these and reads the tiers of the pass
+        // before, so a resource that only gains a tier in a later pass can still raise what is made
+        // from it. If tiers are still moving after ten passes, they stay as they are.
+        var found = new Dictionary<string, int>(Tiers);
+
         for (int pass = 0; pass < 10; pass++)
         {
             bool changed = false;
+            var next = new Dictionary<string, int>(found);
 
             PriceStations();
 
@@ -358,12 +362,20 @@ internal static class ItemTiers
                     tier = Mathf.Max(tier, stationsTier);
                 }
 
-                if (tier > 0)
+                // Only ever lowered within a pass, so an item made in several ways takes the
+                // cheapest route.
+                if (tier > 0 && (!next.TryGetValue(result.name, out var lowest) || tier < lowest))
                 {
-                    // Lower only ever lowers, so an item made in several ways takes the cheapest
-                    // route. The loop stops once no pass lowers anything.
-                    changed |= Lower(result.name, tier);
+                    next[result.name] = tier;
                 }
+            }
+
+            // The loop stops once a pass gives every item the tier it had before. No item loses
+            // its tier, since the resources that gave it one keep theirs.
+            foreach (var pair in next)
+            {
+                changed |= !Tiers.TryGetValue(pair.Key, out var before) || before != pair.Value;
+                Tiers[pair.Key] = pair.Value;
             }
 
             if (!changed)

@@ -76,6 +76,7 @@ namespace BetterChests.UI
             _baseWidth = _panel.rect.width;
             _baseHeight = _panel.rect.height;
             _lastSize = -Vector2.one;
+            _laidOut = default;
 
             // Pin the title to the left half of the panel's top edge.
             RectTransform nameRect = (RectTransform)gui.m_containerName.transform;

@@ -91,8 +91,10 @@ namespace BetterChests.UI
 
             _baseWidth = _panel.rect.width;
             _baseHeight = _panel.rect.height;
-            // Reset so the next Resize applies its size even if that matches one set before.
+            // Reset so the next Resize applies its size, and the next grid update places its new
+            // slots, even if these match what was set before.
             _lastSize = -Vector2.one;
+            _laidOut = default;
 
             // The title on the left half of the top row, on a single line
             UnityEngine.RectTransform title = (RectTransform)gui.m_containerName.transform;
