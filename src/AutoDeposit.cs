@@ -605,13 +605,13 @@ namespace BetterChests
         {
             // True when the chest is the one open in this player's own panel, or when it isn't in
             // use here and its shared in-use flag isn't 1.
-            bool inUse = (InventoryGui.instance != null && InventoryGui.instance.m_currentContainer == container) ||
+            bool free = (InventoryGui.instance != null && InventoryGui.instance.m_currentContainer == container) ||
                          (!container.IsInUse() && container.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) != 1);
             bool hasAccess = container.CheckAccess(Game.instance.GetPlayerProfile().GetPlayerID());
             // A chest marked m_checkGuardStone refuses deposits inside a protected area the player
             // can't access.
             bool guarded = container.m_checkGuardStone && !PrivateArea.CheckAccess(container.transform.position, 0f, false, false);
-            return inUse && hasAccess && !guarded;
+            return free && hasAccess && !guarded;
         }
 
         private static int SpaceFor(Inventory inventory, ItemDrop.ItemData item, int amount)

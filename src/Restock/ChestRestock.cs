@@ -32,14 +32,14 @@ namespace BetterChests.Restock
                 return;
             }
 
-            List<Container> folk = ChestClusters.GroupOf(chest);
+            List<Container> group = ChestClusters.GroupOf(chest);
             // every answer counts down once, granted or not; an empty group sends no requests and
             // so shows no message
-            int waiting = folk.Count;
+            int waiting = group.Count;
             int moved = 0;
             int skipped = 0;
 
-            foreach (Container member in folk)
+            foreach (Container member in group)
             {
                 ChestRequests.Request(member, delegate (bool granted)
                 {

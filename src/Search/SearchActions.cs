@@ -131,7 +131,7 @@ namespace BetterChests.Search
         //The player's items that may be moved: kept, marked and quest items stay behind.
         static List<ItemDrop.ItemData> Carried(Player player, bool onlyMatching)
         {
-            var onList = new List<ItemDrop.ItemData>();
+            var movable = new List<ItemDrop.ItemData>();
 
             foreach (var item in player.GetInventory().GetAllItems())
             {
@@ -141,10 +141,10 @@ namespace BetterChests.Search
                 if (onlyMatching && !ChestSearch.Matches(item))
                     continue;
 
-                onList.Add(item);
+                movable.Add(item);
             }
 
-            return onList;
+            return movable;
         }
 
         //Top up existing stacks first, then chests that already hold the kind, then the open chest.

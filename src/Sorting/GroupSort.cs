@@ -111,9 +111,9 @@ internal static class GroupSort
                 // Sizes are restored before the lists are refilled, so the merge is undone on the
                 // same objects, in their original order.
                 for (var i = 0; i < stacks.Count; i++) stacks[i].m_stack = amounts[i];
-                var inventory = container.GetInventory().GetAllItems();
-                inventory.Clear();
-                inventory.AddRange(stacks);
+                var items = container.GetInventory().GetAllItems();
+                items.Clear();
+                items.AddRange(stacks);
             }
             return false;
         }

@@ -271,15 +271,15 @@ namespace BetterChests.Sorting
 
             // A part that gear is made from sorts by the gear it makes; a mould before
             // any other part for the same gear.
-            var mould = ItemTiers.GearMadeFrom(prefab);
+            var gear = ItemTiers.GearMadeFrom(prefab);
             // Value is 0 for a mould and 1 otherwise, which puts the mould first among the parts
             // for the same gear.
-            if (mould != null)
+            if (gear != null)
             {
                 // Sub packs the part order above the made gear's own Sub. A weapon's Sub is at
                 // most 19, so it never reaches the next block of 1000. Example: a part for a
                 // two-handed club gives 1 * 1000 + (2 * 2 + 1) = 1005.
-                var made = GearKey(mould.m_itemData.m_shared, mould.name);
+                var made = GearKey(gear.m_itemData.m_shared, gear.name);
                 return new SortKey((int)Category.GearParts,
                     GearPartOrder(made.Group) * 1000 + made.Sub,
                     made.Tier, made.Family, made.Slot,
@@ -490,9 +490,9 @@ namespace BetterChests.Sorting
 
             // Sub outranks Tier, so every kit containing the weapon token follows every other kit,
             // whatever its tier.
-            int anvil = name.Contains("$item_upgrader_weapon") ? 1 : 0;
+            int weaponKit = name.Contains("$item_upgrader_weapon") ? 1 : 0;
 
-            return new SortKey((int)Category.UpgradeKits, anvil, tier, "", 0, 0);
+            return new SortKey((int)Category.UpgradeKits, weaponKit, tier, "", 0, 0);
         }
 
         // Gear by its kind and tier: weapons by class, shields by block power, armour by

@@ -196,7 +196,7 @@ internal static class ItemTiers
         var craftedAt = new Dictionary<int, string>();
         // Station prefab name to the names of what it is built from. Its tier is worked out on
         // every pass.
-        var stationTier = new Dictionary<string, List<string>>();
+        var stationMaterials = new Dictionary<string, List<string>>();
 
         foreach (var recipe in db.m_recipes)
         {
@@ -282,7 +282,7 @@ internal static class ItemTiers
                     }
                 }
 
-                stationTier[prefab.name] = needs;
+                stationMaterials[prefab.name] = needs;
             }
 
             // A crop comes no earlier than the seed it is planted from.
@@ -324,7 +324,7 @@ internal static class ItemTiers
         // pass.
         void PriceStations()
         {
-            foreach (var pair in stationTier)
+            foreach (var pair in stationMaterials)
             {
                 // Zero means none of the station's materials has a tier yet. The station is then
                 // left unpriced rather than set to zero.

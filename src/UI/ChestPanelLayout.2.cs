@@ -227,10 +227,10 @@ namespace BetterChests.UI
                 width = Mathf.Max(_baseWidth, columns * spacing + remainder);
             }
 
-            float grid = _gridTop + rows * spacing + GridPadding;
+            float needed = _gridTop + rows * spacing + GridPadding;
             // MaxHeight never returns less than _baseHeight, so the height stays at least the base
             // height.
-            float height = Mathf.Min(Mathf.Max(_baseHeight, grid), MaxHeight());
+            float height = Mathf.Min(Mathf.Max(_baseHeight, needed), MaxHeight());
             var size = new Vector2(width, height);
             // An unchanged size is not reassigned, which avoids re-dirtying the panel's layout
             // every update.

@@ -202,10 +202,10 @@ namespace BetterChests.UI
             // Example, for a rect with equal y anchors: anchored at 0.5 in a parent 400 high, the
             // anchor moves up 200, so the position moves down 200 and the rect stays put.
             float parentHeight = ((RectTransform)rect.parent).rect.height;
-            float blocked = (1 - rect.anchorMin.y) * parentHeight;
+            float shift = (1 - rect.anchorMin.y) * parentHeight;
             rect.anchorMin = new Vector2(rect.anchorMin.x, 1f);
             rect.anchorMax = new Vector2(rect.anchorMax.x, 1f);
-            rect.anchoredPosition = new Vector2(rect.anchoredPosition.x, rect.anchoredPosition.y - blocked);
+            rect.anchoredPosition = new Vector2(rect.anchoredPosition.x, rect.anchoredPosition.y - shift);
         }
 
         /** Anchors the rect to its parent's nearer side, keeping its position, so it stays at that side while
