@@ -342,7 +342,7 @@ namespace BetterChests.Search
 
         static void Split(InventoryGui gui, Container chest, ItemDrop.ItemData item)
         {
-            BetterChests.Core.ChestRequests.Request(chest, granted =>
+            ChestRequests.Request(chest, granted =>
             {
                 var inventory = chest.GetInventory();
 
@@ -378,7 +378,7 @@ namespace BetterChests.Search
             if (chest == null || player == null)
                 return;
 
-            BetterChests.Core.ChestRequests.Request(chest, granted =>
+            ChestRequests.Request(chest, granted =>
             {
                 var inventory = chest.GetInventory();
 
@@ -438,7 +438,7 @@ namespace BetterChests.Search
             if (chest == null || player == null)
                 return;
 
-            BetterChests.Core.ChestRequests.Request(chest, granted =>
+            ChestRequests.Request(chest, granted =>
             {
                 var inventory = chest.GetInventory();
 

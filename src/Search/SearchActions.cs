@@ -197,10 +197,9 @@ namespace BetterChests.Search
             {
                 from.RemoveItem(item);
                 left = 0;
-                var movedAll = true;
                 from.Changed();
                 to.Changed();
-                return movedAll;
+                return true;
             }
 
             //Partially placed or not at all: what is still carried is what remains to go.
@@ -325,7 +324,7 @@ namespace BetterChests.Search
 
             foreach (var chest in chests)
             {
-                BetterChests.Core.ChestRequests.Request(chest, granted =>
+                ChestRequests.Request(chest, granted =>
                 {
                     if (granted)
                         owned.Add(chest);

@@ -48,7 +48,7 @@ namespace BetterChests.UI
         /// Set by Resize for the open chest and read by LayOutSlots.
         /// </summary>
         private static int _columns;
-        private static UnityEngine.RectTransform _panel;
+        private static RectTransform _panel;
         private static InventoryGrid _grid;
         /// <summary>
         /// The panel's size as found in Setup, which is the floor for every later resize.
@@ -68,7 +68,7 @@ namespace BetterChests.UI
         /// <summary>
         /// The right half of the top row, left empty here for the search box.
         /// </summary>
-        internal static UnityEngine.RectTransform TitleRow { get; private set; }
+        internal static RectTransform TitleRow { get; private set; }
 
         /** Restyles the container panel once: the title takes the left half of the top row, an empty row for
          * the search box the right half, the buttons a row below them, and the grid and its scrollbar start
@@ -77,7 +77,7 @@ namespace BetterChests.UI
         {
             _panel = gui.m_container;
             _grid = gui.m_containerGrid;
-            UnityEngine.RectTransform grid = _grid != null ? (RectTransform)_grid.transform : null;
+            RectTransform grid = _grid != null ? (RectTransform)_grid.transform : null;
             // The grid must be a direct child of the panel, because its top offset and the
             // scrollbar's position are measured against the panel.
             if (_panel == null || grid == null || grid.parent != _panel || gui.m_containerName == null)
@@ -97,7 +97,7 @@ namespace BetterChests.UI
             _laidOut = default;
 
             // The title on the left half of the top row, on a single line
-            UnityEngine.RectTransform title = (RectTransform)gui.m_containerName.transform;
+            RectTransform title = (RectTransform)gui.m_containerName.transform;
             title.anchorMin = new Vector2(0f, 1f);
             title.anchorMax = new Vector2(0.5f, 1f);
             title.pivot = new Vector2(0f, 0.5f);
@@ -109,7 +109,7 @@ namespace BetterChests.UI
             gui.m_containerName.textWrappingMode = TextWrappingModes.NoWrap;
 
             // An empty row on the right half of the top row, for the search box
-            GameObject titleRow = new GameObject("BetterChests_TitleRow", typeof(UnityEngine.RectTransform));
+            GameObject titleRow = new GameObject("BetterChests_TitleRow", typeof(RectTransform));
             titleRow.transform.SetParent(_panel, false);
             TitleRow = (RectTransform)titleRow.transform;
             TitleRow.anchorMin = new Vector2(0.5f, 1f);
@@ -121,9 +121,9 @@ namespace BetterChests.UI
             TitleRow.offsetMax = new Vector2(-SidePadding, -7f);
 
             // A row under the title holding the buttons side by side
-            GameObject buttonRow = new GameObject("BetterChests_ButtonRow", typeof(UnityEngine.RectTransform));
+            GameObject buttonRow = new GameObject("BetterChests_ButtonRow", typeof(RectTransform));
             buttonRow.transform.SetParent(_panel, false);
-            UnityEngine.RectTransform row = (RectTransform)buttonRow.transform;
+            RectTransform row = (RectTransform)buttonRow.transform;
             row.anchorMin = new Vector2(0f, 1f);
             row.anchorMax = new Vector2(1f, 1f);
             row.pivot = new Vector2(0.5f, 1f);
@@ -197,7 +197,7 @@ namespace BetterChests.UI
         }
 
         /** Keeps the whole rect fixed relative to its parent's top edge while its parent's height changes */
-        private static void PinToTop(UnityEngine.RectTransform rect)
+        private static void PinToTop(RectTransform rect)
         {
             // Example, for a rect with equal y anchors: anchored at 0.5 in a parent 400 high, the
             // anchor moves up 200, so the position moves down 200 and the rect stays put.
@@ -210,7 +210,7 @@ namespace BetterChests.UI
 
         /** Anchors the rect to its parent's nearer side, keeping its position, so it stays at that side while
          * its parent's width changes */
-        private static void PinToSide(UnityEngine.RectTransform rect)
+        private static void PinToSide(RectTransform rect)
         {
             // A rect already stretched horizontally follows the width, so it is left alone.
             if (!Mathf.Approximately(rect.anchorMin.x, rect.anchorMax.x))
