@@ -102,8 +102,8 @@ namespace BetterChests
 
         private void OnDestroy()
         {
-            // Null only if Awake never got as far as creating the Harmony instance; UnpatchSelf
-            // removes only the patches made under this instance's ID.
+            // Null only if Awake never got as far as creating the Harmony instance; UnpatchAll with
+            // this instance's ID removes only the patches made under it.
             _harmony?.UnpatchAll(_harmony.Id);
         }
 

@@ -541,7 +541,7 @@ namespace BetterChests.Sorting
                     // A pinned family tier is shared by every piece of the set. Without it each
                     // piece's own tier, which is compared before Family, could split the set
                     // apart.
-                    return new SortKey((int)Category.Armour, 0, pinned != int.MaxValue ? pinned : tier,
+                    return new SortKey((int)Category.Armour, 0, pinned != ItemTiers.Unknown ? pinned : tier,
                         family, SlotOrder(shared.m_itemType), 0);
 
                 case ItemType.Ammo:
@@ -681,8 +681,8 @@ namespace BetterChests.Sorting
 
             public override string ToString()
             {
-                // int.MaxValue means no tier, the same as the armour pin check treats it.
-                string tier = Tier == int.MaxValue ? "?" : Tier.ToString(CultureInfo.InvariantCulture);
+                // Unknown means no tier, the same as the armour pin check treats it.
+                string tier = Tier == ItemTiers.Unknown ? "?" : Tier.ToString(CultureInfo.InvariantCulture);
                 return string.Format(CultureInfo.InvariantCulture, "{0} sub {1} tier {2} {3} slot {4} value {5}",
                     (Category)Group, Sub, tier, Family, Slot, Value);
             }

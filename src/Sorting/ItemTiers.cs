@@ -18,7 +18,7 @@ namespace BetterChests.Sorting;
 internal static class ItemTiers
 {
     /// <summary>Used for anything there is no other opinion on.</summary>
-    internal const int Unknown = 2147483647;
+    internal const int Unknown = int.MaxValue;
     /// <summary>
     /// Limits how many steps EndsAs follows from an item to the gear or food it ends as, so a
     /// recipe loop cannot recurse forever.
