@@ -709,18 +709,15 @@ internal static class ItemTiers
         }
     }
 
-    /// <returns>Whether this is the lowest tier seen for the item so far.</returns>
-    private static bool Lower(string prefab, int tier)
+    /// <summary>Keeps the lowest tier a world source gives the item.</summary>
+    private static void Lower(string prefab, int tier)
     {
-        // Ties return false, so an equal tier does not count as a change and cannot keep the
-        // passes going.
         if (Tiers.TryGetValue(prefab, out var current) && current <= tier)
         {
-            return false;
+            return;
         }
 
         Tiers[prefab] = tier;
-        return true;
     }
 
     /// <summary>Forces the tiers to be worked out again.</summary>
